@@ -27,7 +27,7 @@ public sealed partial class TunnelController
 		try
 		{
 			// Testing is refused while a tunnel is starting, up or being repaired.
-			if (Snapshot().State is TunnelState.Starting or TunnelState.Connected or TunnelState.Reconnecting)
+			if (Snapshot().State is TunnelState.Connecting or TunnelState.Connected or TunnelState.Reconnecting)
 				return Fail("Disconnect before testing servers.");
 			var watch = Stopwatch.StartNew();
 			// Links are measured through libXray's pingBatch rather than an

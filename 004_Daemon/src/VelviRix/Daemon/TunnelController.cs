@@ -154,7 +154,7 @@ public sealed partial class TunnelController : IDisposable
 			// once that tunnel is gone rather than leaving the flag dangling
 			// in the retained state.
 			_status.KillSwitch = state is
-				(TunnelState.Starting or TunnelState.Connected or TunnelState.Reconnecting) && _killSwitch;
+				(TunnelState.Connecting or TunnelState.Connected or TunnelState.Reconnecting) && _killSwitch;
 		}
 	}
 
@@ -179,7 +179,7 @@ public sealed partial class TunnelController : IDisposable
 			// Tears down any tunnel already running, so a second connect replaces the first.
 			StopTunnelLocked();
 			_killSwitch = killSwitch;
-			SetState(TunnelState.Starting);
+			SetState(TunnelState.Connecting);
 
 			List<JsonObject> outbounds;
 			try
@@ -190,7 +190,7 @@ public sealed partial class TunnelController : IDisposable
 			catch (Exception ex)
 			{
 				_log.LogWarning(ex, "Link conversion failed");
-				SetState(TunnelState.Error, ex.Message);
+				SetState(TunnelState.Failed, ex.Message);
 				return Fail(ex.Message);
 			}
 			// Resolve domains once, up front: every attempt below then
@@ -237,7 +237,7 @@ public sealed partial class TunnelController : IDisposable
 
 			// Reached when every server failed; with no outbounds at all, lastError is null and
 			// the generic message is used.
-			SetState(TunnelState.Error, lastError ?? "Could not connect.");
+			SetState(TunnelState.Failed, lastError ?? "Could not connect.");
 			return Fail(lastError ?? "Could not connect.");
 		}
 		catch (OperationCanceledException)
