@@ -6,13 +6,13 @@
 # rewrite /etc/resolv.conf) and private /var/lib/velvirix and /var/log/velvirix. The control socket
 # in /run/velvirix stays reachable from outside, except with --test, which makes /run/velvirix
 # private too and uses a namespace of its own, so tests never meet a running daemon.
-# usage: stubs/sandbox.sh [--test] COMMAND [ARGS...]
+# usage: stubs/sandbox.sh [--test] COMMAND [ARGS...]   (VRX_NS=NAME names the --test namespace)
 #        stubs/sandbox.sh --down [--test]     removes the namespace
 set -euo pipefail
 ns=velvirix private_run=0 down=0
 while [[ $# -gt 0 ]]; do
     case "$1" in
-        --test) ns=velvirix-test private_run=1; shift ;;
+        --test) ns=${VRX_NS:-velvirix-test} private_run=1; shift ;;
         --down) down=1; shift ;;
         *) break ;;
     esac
