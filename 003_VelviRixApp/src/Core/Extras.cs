@@ -32,6 +32,7 @@ public static class ExitLocation
     /// Tried in order. An exception or a non-success status on one URL moves on to the next.
     /// </summary>
     private static readonly string[] TraceUrls =
+        Environment.GetEnvironmentVariable("VELVIRIX_TRACE_URLS")?.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries) ??
     [
         "https://www.cloudflare.com/cdn-cgi/trace",
         "https://1.1.1.1/cdn-cgi/trace",

@@ -11,7 +11,7 @@ namespace VelviRix.App.Core;
 
 public sealed class SpeedTestService
 {
-    private const string Base = "https://speed.cloudflare.com";
+    private static readonly string Base = Environment.GetEnvironmentVariable("VELVIRIX_SPEEDTEST_BASE") ?? "https://speed.cloudflare.com";
     private const long DownloadByteCap = 25_000_000;
     private const long UploadByteCap = 8_000_000;
     private static readonly TimeSpan DownloadDuration = TimeSpan.FromSeconds(6);
