@@ -28,13 +28,47 @@ using Avalonia.Platform;
 using Avalonia.Threading;
 using VelviRix.App.Controls;
 using VelviRix.App.Core;
-using VelviRix.App.Services;
-using VelviRix.Shared.Contracts;
 
 namespace VelviRix.App.Views;
 
 public partial class HomeView : UserControl
 {
+    private ScrollViewer Scroller = null!;
+    private Grid Layout = null!;
+    private StackPanel SidePanel = null!;
+    private GlobeView Globe = null!;
+    private SpeedGauge Gauge = null!;
+    private PathIcon LockIcon = null!;
+    private PathIcon LocationChevron = null!;
+    private PathIcon PremiumChevron = null!;
+    private Button Capsule = null!;
+    private PathIcon CapsuleIcon = null!;
+    private VelviRix.App.Controls.Spinner CapsuleRing = null!;
+    private TextBlock CapsuleText = null!;
+
+    /// <summary>
+    /// The home screen has no markup: PopulateLayout builds the tree, and the named controls are
+    /// taken from the NameScope it attaches. Localize's L ignores its service provider, so an
+    /// empty container serves.
+    /// </summary>
+    private void InitializeComponent()
+    {
+        PopulateLayout(new System.ComponentModel.Design.ServiceContainer(), this);
+        var names = NameScope.GetNameScope(this)!;
+        Scroller = names.Find<ScrollViewer>("Scroller")!;
+        Layout = names.Find<Grid>("Layout")!;
+        SidePanel = names.Find<StackPanel>("SidePanel")!;
+        Globe = names.Find<GlobeView>("Globe")!;
+        Gauge = names.Find<SpeedGauge>("Gauge")!;
+        LockIcon = names.Find<PathIcon>("LockIcon")!;
+        LocationChevron = names.Find<PathIcon>("LocationChevron")!;
+        PremiumChevron = names.Find<PathIcon>("PremiumChevron")!;
+        Capsule = names.Find<Button>("Capsule")!;
+        CapsuleIcon = names.Find<PathIcon>("CapsuleIcon")!;
+        CapsuleRing = names.Find<VelviRix.App.Controls.Spinner>("CapsuleRing")!;
+        CapsuleText = names.Find<TextBlock>("CapsuleText")!;
+    }
+
     /// <summary>
     /// Replaces view.Content with a new tree, and uses services only to resolve localized strings
     /// in Localize. Every Click handler is an instance method on the passed view, so the tree is
@@ -406,7 +440,7 @@ public partial class HomeView : UserControl
 
         // Hidden at first, so only the power icon shows until something turns the ring on through
         // its name.
-        var capsuleRing = new Spinner
+        var capsuleRing = new VelviRix.App.Controls.Spinner
         {
             Name = "CapsuleRing",
             Width = 20,

@@ -107,7 +107,7 @@ public partial class HomeView : UserControl
         var connected = VM.IsConnected && !busy;
         var dark = Paint.IsDark(this);
 
-        Globe.Phase = busy ? GlobePhase.Connecting : (connected ? GlobePhase.Connected : GlobePhase.Idle);
+        Globe.Phase = busy ? GlobePhase.Working : (connected ? GlobePhase.On : GlobePhase.Off);
         Globe.ServerFlag = VM.SelectedFlagCode;
         Gauge.Value = VM.SpeedGauge;
 
