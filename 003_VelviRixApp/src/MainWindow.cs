@@ -71,7 +71,7 @@ public partial class MainWindow : Window
     private void UpdateMood()
     {
         // Busy outranks connection state, so a connected but busy view model shows Working.
-        Aurora.Mood = App.VM.IsBusy ? Mood.Working : App.VM.IsConnected ? Mood.Connected : Mood.Disconnected;
+        Aurora.Mood = App.VM.IsBusy ? Mood.Working : App.VM.IsConnected ? Mood.Protected : Mood.Idle;
     }
 
     private void UpdateTitle()

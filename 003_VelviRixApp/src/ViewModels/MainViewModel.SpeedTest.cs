@@ -82,7 +82,7 @@ public sealed partial class MainViewModel
                     SpeedHeadline = Number(v);
                     SpeedGauge = Gauge(v);
                 }),
-                cancellationToken: token);
+                token: token);
             DownloadText = FormatMbps(down);
             SpeedHeadline = Number(down);
             SpeedGauge = Gauge(down);
@@ -90,7 +90,7 @@ public sealed partial class MainViewModel
             SpeedStatus = Loc.Get("speed_testing_upload");
             var up = await _speed.UploadAsync(
                 progress: new Progress<double>(v => UploadText = FormatMbps(v)),
-                cancellationToken: token);
+                token: token);
             UploadText = FormatMbps(up);
             SpeedStatus = "";
 

@@ -23,6 +23,7 @@ public enum AppPage
     Locations,
     Settings,
     Account,
+    Stats,
     About,
     Announcements
 }
