@@ -9,7 +9,8 @@
  *                                links (protocol, server address and port, user, transport, #name);
  *                                an error when no link in the text is usable
  *   runXray / stopXray           keep the running state; runXray refuses a config without
- *                                outbounds or with a proxy outbound lacking a server address/port
+ *                                outbounds or whose proxy outbound (tagged "proxy", or untagged)
+ *                                lacks a server address/port
  *   getXrayState                 {"running":bool}
  *   pingBatch                    for each config, a real TCP connect to its proxy outbound's server
  *                                within the timeout: [{"index":i,"delay":ms}|{"index":i,"error":..}]
@@ -418,7 +419,7 @@ static char *run(J *payload) {
         const char *protocol = jstr(ob, "protocol"), *addr;
         long port;
         if (!protocol) snprintf(error, sizeof error, "outbound %d has no protocol", i);
-        else if (is_proxy(protocol) && !server_of(ob, &addr, &port))
+        else if (is_proxy(protocol) && (!jstr(ob, "tag") || !strcmp(jstr(ob, "tag"), "proxy")) && !server_of(ob, &addr, &port))
             snprintf(error, sizeof error, "outbound %d (%s): no valid server address and port", i, protocol);
     }
     jfree(config);
