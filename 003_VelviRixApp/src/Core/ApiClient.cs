@@ -15,8 +15,6 @@ namespace VelviRix.App.Core;
 
 public sealed class ApiClient
 {
-    public static ApiClient Shared { get; } = new();
-
     /// <summary>The server writes camelCase names; the app's models read them in any case.</summary>
     public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
@@ -29,6 +27,9 @@ public sealed class ApiClient
         "https://api.vpnservice.example",
         "https://api2.vpnservice.example",
     ];
+
+    // After Hosts: static fields are set in order, and the constructor reads Hosts.
+    public static ApiClient Shared { get; } = new();
 
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(15) };
     private string _host = Hosts[0].TrimEnd('/');

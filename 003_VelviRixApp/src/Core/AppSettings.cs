@@ -15,7 +15,8 @@ public static class AppSettings
 
     /// <summary>The configuration folder, for example ~/.config/velvirix.</summary>
     public static string Directory => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "velvirix");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
+        "velvirix");
 
     private static string FilePath => Path.Combine(Directory, "settings.json");
 
