@@ -160,8 +160,8 @@ class Handler(BaseHTTPRequestHandler):
             code = str(body.get("code", ""))
             shown = "-".join(code[i:i + 4] for i in range(0, len(code), 4))
             if self.path == "/license/activate":
-                return self.reply(None, f"The licence code {shown} does not exist.")
-            return self.reply(None, f"The licence code {shown} is not active on this device.")
+                return self.reply(None, f"The license code {shown} does not exist.")
+            return self.reply(None, f"The license code {shown} is not active on this device.")
         if self.path == "/license/remove":
             return self.reply(None)
         self.reply(None, "not found", 404)
