@@ -13,8 +13,9 @@ call, served on this machine from this folder's data.json.
 - the provider's servers: a TCP listener on 127.0.0.1 for each server marked "up", so probes and
   the daemon's server test find them; the others stay closed.
 Listens on 127.0.0.1, port 8787 unless given another (0 picks a free one); prints the port.
-usage: python3 stubs/provider/server.py [PORT] [--require-version VERSION]
+usage: python3 stubs/provider/server.py [PORT] [--require-version VERSION] [--log]
        --require-version makes /config/get demand that version (the app's update screen)
+       --log writes each request to stderr
 """
 import base64, hashlib, hmac, json, os, secrets, socket, sys, threading, time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -23,6 +24,7 @@ DATA = json.load(open(os.path.join(os.path.dirname(os.path.abspath(__file__)), "
 STARTED = time.time()
 SECRET = secrets.token_bytes(32)
 REQUIRED = None
+LOG = False
 FREE, RECOMMENDED, PREMIUM = "4", "11", "5"
 OPTIMAL, FASTEST = "180", "222"
 
@@ -167,7 +169,8 @@ class Handler(BaseHTTPRequestHandler):
         self.reply(None, "not found", 404)
 
     def log_message(self, fmt, *args):
-        pass
+        if LOG:
+            super().log_message(fmt, *args)
 
 
 def listen(port):
@@ -182,6 +185,8 @@ def listen(port):
 
 if __name__ == "__main__":
     args = sys.argv[1:]
+    LOG = "--log" in args
+    args = [a for a in args if a != "--log"]
     if "--require-version" in args:
         i = args.index("--require-version")
         REQUIRED = args[i + 1]

@@ -2,7 +2,8 @@
  * Locations and server links from the provider's stand-in through ServerStore and LatencyStore,
  * and, behind the premium gate, the store's links through ServiceClient into a running daemon.
  * The daemon runs in network and mount namespaces of its own (with its own copy of the stand-in
- * for its probes and canary) and shares only /run/velvirix with the test.
+ * for its probes and canary) and shares only /run/velvirix with the test, holding its tests.lock
+ * (FakeDaemon.ExclusiveSocket) while it serves the control socket there.
  */
 using System.Diagnostics;
 using VelviRix.App.Core;
@@ -112,9 +113,11 @@ public class ServerStoreTests
 public sealed class DaemonFixture : IAsyncLifetime
 {
     private Process? _daemon;
+    private FileStream? _socket;
 
     public async Task InitializeAsync()
     {
+        _socket = FakeDaemon.ExclusiveSocket();
         var daemon = Path.Combine(Provider.Root, "004_Daemon", "bin", "Debug", "net10.0", "velvirixd");
         var server = Path.Combine(Provider.Root, "stubs", "provider", "server.py");
         var script = $"""
@@ -156,6 +159,8 @@ public sealed class DaemonFixture : IAsyncLifetime
     public Task DisposeAsync()
     {
         _daemon?.Kill(entireProcessTree: true);
+        _daemon?.WaitForExit();
+        _socket?.Dispose();
         return Task.CompletedTask;
     }
 }

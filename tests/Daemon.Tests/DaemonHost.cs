@@ -68,11 +68,16 @@ public static class Canary
 public sealed class DaemonHost : IAsyncLifetime
 {
     private IHost? _host;
+    private FileStream? _socketLock;
 
     public async Task InitializeAsync()
     {
         if (!InSandbox())
             throw new InvalidOperationException("The daemon tests run as root inside stubs/sandbox.sh --test.");
+        // The app's tests serve the same socket; /run/velvirix/tests.lock gives it to one at a time.
+        for (var i = 0; _socketLock is null; i++)
+            try { _socketLock = new FileStream(Path.Combine(ControlSocket.Directory, "tests.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
+            catch (IOException) when (i < 600) { await Task.Delay(100); }
         var builder = Host.CreateApplicationBuilder();
         builder.Services.AddSystemd();
         builder.Services.AddSingleton<LinuxNetwork>();
@@ -96,6 +101,7 @@ public sealed class DaemonHost : IAsyncLifetime
             return;
         await _host.StopAsync();
         _host.Dispose();
+        _socketLock?.Dispose();
     }
 
     private static bool InSandbox()
