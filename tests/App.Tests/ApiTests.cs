@@ -65,10 +65,12 @@ public class ApiTests
     {
         await Provider.ReadyAsync();
         await AnnouncementsStore.Shared.RefreshAsync(allowed: true);
+        // A refresh the app's own launch started may still be running; this one then returns at once.
+        for (var i = 0; i < 100 && !AnnouncementsStore.Shared.Items.Any(a => a.Id == 7); i++) await Task.Delay(100);
 
-        Assert.Contains(AnnouncementsStore.Shared.Items, a => a.Id == 7 && a.Title == "Premium locations added");
-        Assert.Equal(7, AnnouncementsStore.Shared.Pinned?.Id);
-        Assert.True(AnnouncementsStore.Shared.UnreadCount >= 1);
+        // The views' tests may read it meanwhile, which takes it off Home: only what came is checked.
+        Assert.Contains(AnnouncementsStore.Shared.Items, a => a.Id == 7 && a.IsPinned && a.Title == "Premium locations added");
+        Assert.True(AnnouncementsStore.Shared.Enabled);
     }
 
     [Fact]
