@@ -5,8 +5,9 @@
  *   {"apiVersion":3,"method":..,"payload":{..}} -> {"success":..,"data":..,"error":..}
  * It carries no proxy engine; each answer is computed from the request:
  *   xrayVersion                  this stand-in's version
- *   convertShareLinksToXrayJson  {"outbounds":[..]} read from vless://, vmess://, trojan:// and ss://
- *                                links (protocol, server address and port, user, transport, #name);
+ *   convertShareLinksToXrayJson  {"outbounds":[..]} read from vless://, vmess://, trojan://, ss://,
+ *                                hysteria2:// and hy2:// links (protocol, server address and port,
+ *                                user or password, transport, #name);
  *                                an error when no link in the text is usable
  *   runXray / stopXray           keep the running state; runXray refuses a config without
  *                                outbounds or whose proxy outbound (tagged "proxy", or untagged)
@@ -335,7 +336,8 @@ static int outbound(B *b, const char *link) {
         return ok;
     }
     int vless = sl == 5 && !strncasecmp(link, "vless", 5), trojan = sl == 6 && !strncasecmp(link, "trojan", 6);
-    if (!vless && !trojan) { free(name); return 0; }
+    int hy2 = (sl == 9 && !strncasecmp(link, "hysteria2", 9)) || (sl == 3 && !strncasecmp(link, "hy2", 3));
+    if (!vless && !trojan && !hy2) { free(name); return 0; }
     /* userinfo@host:port[/][?query] */
     char *body = strndup(rest, rl), *q = strchr(body, '?');
     if (q) *q++ = 0;
@@ -354,12 +356,12 @@ static int outbound(B *b, const char *link) {
                 if (flow && *flow) { put(b, ",\"flow\":"); qstr(b, flow); }
                 put(b, "}]}]}");
             } else {
-                put(b, "{\"protocol\":\"trojan\",\"settings\":{\"servers\":[{");
+                put(b, "{\"protocol\":\"%s\",\"settings\":{\"servers\":[{", trojan ? "trojan" : "hysteria2");
                 server(b, host, port);
                 put(b, ",\"password\":"); qstr(b, user);
                 put(b, "}]}");
             }
-            stream(b, net, sec ? sec : trojan ? "tls" : "none", sni ? sni : host, q);
+            stream(b, hy2 ? "hysteria2" : net, sec ? sec : vless ? "none" : "tls", sni ? sni : host, q);
             if (name) { put(b, ",\"name\":"); qstr(b, name); }
             put(b, "}");
             free(user); free(net); free(sec); free(sni); free(flow); free(enc);

@@ -72,12 +72,7 @@ public sealed class DaemonHost : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        if (!InSandbox())
-            throw new InvalidOperationException("The daemon tests run as root inside stubs/sandbox.sh --test.");
-        // The app's tests serve the same socket; /run/velvirix/tests.lock gives it to one at a time.
-        for (var i = 0; _socketLock is null; i++)
-            try { _socketLock = new FileStream(Path.Combine(ControlSocket.Directory, "tests.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
-            catch (IOException) when (i < 600) { await Task.Delay(100); }
+        _socketLock = await TakeSocketAsync();
         var builder = Host.CreateApplicationBuilder();
         builder.Services.AddSystemd();
         builder.Services.AddSingleton<LinuxNetwork>();
@@ -102,6 +97,19 @@ public sealed class DaemonHost : IAsyncLifetime
         await _host.StopAsync();
         _host.Dispose();
         _socketLock?.Dispose();
+    }
+
+    /// <summary>
+    /// The app's tests and the daemon process test serve the same socket; /run/velvirix/tests.lock
+    /// gives it to one at a time.
+    /// </summary>
+    public static async Task<FileStream> TakeSocketAsync()
+    {
+        if (!InSandbox())
+            throw new InvalidOperationException("The daemon tests run as root inside stubs/sandbox.sh --test.");
+        for (var i = 0; ; i++)
+            try { return new FileStream(Path.Combine(ControlSocket.Directory, "tests.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
+            catch (IOException) when (i < 600) { await Task.Delay(100); }
     }
 
     private static bool InSandbox()

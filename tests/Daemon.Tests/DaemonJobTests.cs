@@ -213,3 +213,37 @@ public sealed class DaemonJobTests : IClassFixture<DaemonHost>
         await SendAsync(PipeCommands.Disconnect);
     }
 }
+
+/// <summary>
+/// velvirixd itself, started with its canaries at an address that routes into gntun0, where the
+/// stand-in answers nothing.
+/// </summary>
+public sealed class DaemonProcessTests
+{
+    [Fact]
+    public async Task Connect_fails_and_takes_the_tunnel_down_when_no_canary_answers_through_it()
+    {
+        using var socket = await TakeSocketAsync();
+        string before = NetworkState();
+        var start = new System.Diagnostics.ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "velvirixd"));
+        start.Environment["VELVIRIX_PROBE_URLS"] = "http://198.18.0.2/generate_204";
+        using var daemon = System.Diagnostics.Process.Start(start)!;
+        try
+        {
+            for (int i = 0; i < 100; i++)
+                try { await SendAsync(PipeCommands.Status); break; }
+                catch (SocketException) when (i < 99) { await Task.Delay(100); }
+
+            PipeResponse connected = await SendAsync(PipeCommands.Connect, true, Canary.Link(Canary.Port));
+
+            Assert.False(connected.Ok);
+            Assert.Equal(TunnelState.Failed, connected.Status!.State);
+            Assert.False(Directory.Exists("/sys/class/net/gntun0"));
+            Assert.Equal(before, NetworkState());
+        }
+        finally
+        {
+            daemon.Kill(true);
+        }
+    }
+}

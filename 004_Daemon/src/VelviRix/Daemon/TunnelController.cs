@@ -46,8 +46,11 @@ public sealed partial class TunnelController : IDisposable
 	/// Canaries for the post-connect tunnel probe, used round-robin: attempt n hits ProbeUrls[n %
 	/// 3]. ProbeUrl serves only the server test.
 	/// </summary>
-	private static readonly string[] ProbeUrls = Environment.GetEnvironmentVariable("VELVIRIX_PROBE_URLS")?.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries) ??
-		["http://www.gstatic.com/generate_204", "http://1.1.1.1/cdn-cgi/trace", "http://cp.cloudflare.com/generate_204"];
+	private static readonly string[] ProbeUrls =
+		Environment.GetEnvironmentVariable("VELVIRIX_PROBE_URLS")?
+			.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries) is { Length: > 0 } urls
+			? urls
+			: ["http://www.gstatic.com/generate_204", "http://1.1.1.1/cdn-cgi/trace", "http://cp.cloudflare.com/generate_204"];
 
 	private readonly ILogger<TunnelController> _log;
 	private readonly LinuxNetwork _net;
