@@ -45,6 +45,13 @@ internal static class Provider
     }
 }
 
+/// <summary>
+/// The shell's settings tests write settings.json directly, which the provider's tests read and
+/// write through AppSettings, so this collection runs on its own, after the others.
+/// </summary>
+[CollectionDefinition("provider", DisableParallelization = true)]
+public class ProviderCollection;
+
 [Collection("provider")]
 public class ApiTests
 {

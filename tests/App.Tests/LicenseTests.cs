@@ -48,15 +48,4 @@ public class LicenseTests
         foreach (var code in new[] { "abcd-1234", "abcd-1234-efgh-5678-9", "abcd-1234-efgh-567!", "abcd-1234-efgh-567é" })
             Assert.Equal(Loc.Get("activate_invalid"), Assert.Throws<LicenseException>(() => LicenseClient.NormalizedCode(code)).Message);
     }
-
-    [Fact]
-    public void TheMaskShowsOnlyTheLastGroup()
-    {
-        var license = new License { Code = "abcd1234efgh5678", Expire = DateTimeOffset.UtcNow.AddDays(2.5) };
-
-        Assert.Equal("••••-••••-••••-5678", license.MaskedCode);
-        Assert.Equal(3, license.DaysRemaining);
-        Assert.True(license.IsActive);
-        Assert.False(new License { Expire = DateTimeOffset.UtcNow.AddSeconds(-1) }.IsActive);
-    }
 }

@@ -162,27 +162,31 @@ public class SettingsTests
     }
 
     [Fact]
-    public void Loc_fills_placeholders_and_falls_back_to_english_then_the_key()
+    public void Loc_fills_placeholders_and_shows_an_unknown_key_as_itself()
     {
         // Numbered placeholders pick their argument; unnumbered ones count from the first on their own.
         Assert.Equal("b a 50% a", Loc.Format("%2$@ %1$@ 50%% %lld", "a", "b", 3));
         Assert.Equal("[] 100%x", Loc.Format("[%3$@] 100%x%d"));
+        Assert.Equal("no_such_key", Loc.Get("no_such_key"));
+        Assert.Equal("en", Loc.Resolve("xx").Code);
+    }
 
-        var english = Loc.Get("connect");
-        Assert.NotEqual("connect", english);
+    [Fact]
+    public void Deutsch_reads_its_own_table_and_English_comes_back()
+    {
+        string Table(string code, string key) => JsonDocument.Parse(File.ReadAllText(
+            Path.Combine(AppContext.BaseDirectory, "Assets", "Strings", code + ".json"))).RootElement.GetProperty(key).GetString()!;
         try
         {
-            // German has no table of its own here: its strings come from English.
             Loc.Change(Loc.Resolve("DE"));
-            Assert.Equal("de", Loc.Current.Code);
-            Assert.Equal(english, Loc.Get("connect"));
-            Assert.Equal("no_such_key", Loc.Get("no_such_key"));
+            Assert.Equal(Table("de", "connect"), Loc.Get("connect"));
+            Assert.NotEqual(Table("en", "connect"), Loc.Get("connect"));
         }
         finally
         {
             Loc.Change(Loc.Languages[0]);
         }
-        Assert.Equal("en", Loc.Resolve("xx").Code);
+        Assert.Equal(Table("en", "connect"), Loc.Get("connect"));
     }
 
     [Theory]

@@ -30,8 +30,11 @@ public static class LicenseClient
 
     internal static Task<License> CheckAsync(string code) => AskAsync("/license/check", code);
 
-    internal static async Task RemoveAsync(string code) =>
-        await ApiClient.Shared.SendDataAsync("/license/remove", Body(code));
+    internal static async Task RemoveAsync(string code)
+    {
+        using var doc = JsonDocument.Parse(await ApiClient.Shared.SendDataAsync("/license/remove", Body(code)));
+        Confirm(doc.RootElement);
+    }
 
     private static Dictionary<string, object?> Body(string code) =>
         new() { ["code"] = code, ["device"] = ApiClient.DeviceId };
@@ -40,14 +43,20 @@ public static class LicenseClient
     {
         using var doc = JsonDocument.Parse(await ApiClient.Shared.SendDataAsync(path, Body(code)));
         var root = doc.RootElement;
-        var message = root.TryGetProperty("m", out var m) ? m.GetString() ?? "" : "";
-        if (!string.Equals(message, "ok", StringComparison.OrdinalIgnoreCase))
-            throw new LicenseException(typeof(License), null, message);
+        Confirm(root);
         if (!root.TryGetProperty("d", out var d) || d.ValueKind != JsonValueKind.Object
             || d.Deserialize<License>(ApiClient.Json) is not { } license)
             throw ApiException.InvalidResponse();
         if (d.TryGetProperty("token", out var token) && token.GetString() is { Length: > 0 } text)
             ApiClient.Shared.Adopt(text);
         return license;
+    }
+
+    /// <summary>Throws the server's reason unless "m" is "ok".</summary>
+    private static void Confirm(JsonElement root)
+    {
+        var message = root.TryGetProperty("m", out var m) ? m.GetString() ?? "" : "";
+        if (!string.Equals(message, "ok", StringComparison.OrdinalIgnoreCase))
+            throw new LicenseException(typeof(License), null, message);
     }
 }

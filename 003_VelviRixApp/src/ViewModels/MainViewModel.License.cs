@@ -36,6 +36,8 @@ public sealed partial class MainViewModel
 
     public string LicenseStartText => Premium.License?.Start?.ToLocalTime().ToString("g") ?? "";
 
+    public bool HasLicenseStart => LicenseStartText.Length > 0;
+
     public string LicenseCodeFull => Premium.License is { } l ? FormatCode(l.Code) : "";
 
     public string LicenseTimeLeftText =>
@@ -166,7 +168,7 @@ public sealed partial class MainViewModel
         // with IsPremium.
         RaiseMany(nameof(IsPremium), nameof(IsNotPremium), nameof(LicenseCodeText),
                   nameof(LicenseExpireText), nameof(LicenseDaysText), nameof(PlanText), nameof(KillSwitch),
-                  nameof(LicenseStartText), "HasLicenseStart", nameof(LicenseCodeFull),
+                  nameof(LicenseStartText), nameof(HasLicenseStart), nameof(LicenseCodeFull),
                   nameof(LicenseTimeLeftText), nameof(LicenseFraction));
 
         if (IsPremium)
