@@ -14,6 +14,7 @@ using VelviRix.App.Controls;
 using VelviRix.App.Core;
 using VelviRix.App.ViewModels;
 using VelviRix.App.Views;
+using VelviRix.Shared;
 using Xunit;
 
 namespace VelviRix.App.Tests;
@@ -24,6 +25,9 @@ public class ViewsTests
     [AvaloniaFact]
     public async Task Home_builds_its_tree_and_follows_the_view_model()
     {
+        // The daemon tests' tunnels come and go on the same socket; this one stays down.
+        using var daemon = new FakeDaemon();
+        await Ui.Until(() => App.VM.State == TunnelState.Disconnected && !App.VM.IsBusy);
         var home = Assert.IsType<HomeView>(Ui.Page);
         Assert.Equal(App.VM.ConnectButtonText, Ui.Find<TextBlock>(home, "CapsuleText").Text);
         Assert.Equal(GlobePhase.Off, Ui.Find<GlobeView>(home, "Globe").Phase);

@@ -244,6 +244,7 @@ public sealed class DaemonProcessTests
         finally
         {
             daemon.Kill(true);
+            daemon.WaitForExit();
         }
     }
 }
