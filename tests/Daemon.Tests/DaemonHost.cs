@@ -151,12 +151,20 @@ public sealed class DaemonHost : IAsyncLifetime
         return $"{output}[exit {process.ExitCode}]";
     }
 
-    /// <summary>What the daemon changes in its namespace: rules, its table, the firewall and DNS.</summary>
+    /// <summary>What the daemon changes in its namespace: rules, its table, the firewall and DNS.
+    /// Table 2026's routes are compared without the exit code: a table that never existed and one a
+    /// connect left empty both list no route.</summary>
     public static string NetworkState() => string.Join("\n",
         Sh("ip", "-4", "rule"), Sh("ip", "-6", "rule"),
-        Sh("ip", "-4", "route", "show", "table", "2026"), Sh("ip", "-6", "route", "show", "table", "2026"),
+        Routes("-4"), Routes("-6"),
         Sh("nft", "list", "ruleset"), File.ReadAllText("/etc/resolv.conf"),
         Directory.Exists("/sys/class/net/gntun0").ToString());
+
+    static string Routes(string family)
+    {
+        string output = Sh("ip", family, "route", "show", "table", "2026");
+        return output[..output.LastIndexOf("[exit", StringComparison.Ordinal)];
+    }
 
     /// <summary>The hev-socks5-tunnel stand-in this test process started, by its parent id.</summary>
     public static int? Tun2SocksPid()
