@@ -54,14 +54,16 @@ public sealed class Tray : IDisposable
         App.VM.StatusChanged += Update;
         // `ElapsedText` changes on every tick, so this handler fires often. The tooltip is
         // refreshed each time, while `BuildMenu` filters out unchanged menus.
-        App.VM.PropertyChanged += (_, e) =>
-        {
-            if (e.PropertyName is nameof(MainViewModel.ElapsedText) or nameof(MainViewModel.SelectedName)
-                or nameof(MainViewModel.AutoConnect) or nameof(MainViewModel.KillSwitch)
-                or nameof(MainViewModel.IsPremium))
-                Update();
-        };
+        App.VM.PropertyChanged += OnViewModelChanged;
         Current = this;
+    }
+
+    private void OnViewModelChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName is nameof(MainViewModel.ElapsedText) or nameof(MainViewModel.SelectedName)
+            or nameof(MainViewModel.AutoConnect) or nameof(MainViewModel.KillSwitch)
+            or nameof(MainViewModel.IsPremium))
+            Update();
     }
 
     private void Update()
@@ -166,6 +168,8 @@ public sealed class Tray : IDisposable
     public void Dispose()
     {
         // Clearing `Current` means code that reaches the tray through it sees null after disposal.
+        App.VM.StatusChanged -= Update;
+        App.VM.PropertyChanged -= OnViewModelChanged;
         _icon.IsVisible = false;
         _icon.Dispose();
         Current = null;

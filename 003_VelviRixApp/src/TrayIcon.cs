@@ -203,8 +203,9 @@ public sealed class TrayIcon : IDisposable
                     _window.ShowAndActivate();
                     break;
                 case 0x007B: // WM_CONTEXTMENU
-                case 0x0205: // WM_RBUTTONUP
                     ShowMenu();
+                    break;
+                case 0x0205: // WM_RBUTTONUP: with version 4 the WM_CONTEXTMENU that follows shows the menu
                     break;
             }
             // Events not listed fall through the switch and are still reported as handled.

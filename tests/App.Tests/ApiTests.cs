@@ -77,6 +77,8 @@ public class ApiTests
 
         // The views' tests may read it meanwhile, which takes it off Home: only what came is checked.
         Assert.Contains(AnnouncementsStore.Shared.Items, a => a.Id == 7 && a.IsPinned && a.Title == "Premium locations added");
+        // The stand-in also pins a newer notice for another app, which is neither kept nor let close this one.
+        Assert.DoesNotContain(AnnouncementsStore.Shared.Items, a => a.AppId != AnnouncementsStore.AppId);
         Assert.True(AnnouncementsStore.Shared.Enabled);
     }
 

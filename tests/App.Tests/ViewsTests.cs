@@ -87,6 +87,16 @@ public class ViewsTests
         Ui.Click(detail.GetLogicalDescendants().OfType<Button>().First());
         Assert.True(Ui.Find<ScrollViewer>(view, "ListView").IsVisible);
         Assert.False(rows.ItemsSource!.Cast<AnnouncementRow>().Single(r => r.Id == item.Id).Unread);
+
+        // Taken off the screen and put back, the list still follows the store.
+        var host = Ui.Find<TransitioningContentControl>(Ui.Shell, "PageHost");
+        host.Content = null;
+        await Ui.Until(() => view.GetVisualRoot() is null);
+        host.Content = view;
+        await Ui.Until(() => view.GetVisualRoot() is not null);
+        var shown = rows.ItemsSource;
+        AnnouncementsStore.Shared.MarkRead(item.Id);
+        await Ui.Until(() => rows.ItemsSource != shown);
     }
 
     [Fact]
@@ -95,7 +105,7 @@ public class ViewsTests
         var english = JsonSerializer.Deserialize<Dictionary<string, string>>(
             File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Assets", "Strings", "en.json")))!;
         // The WinUI version's files are not built; the rest is read for the places a key is given.
-        var winUi = new Regex(@"(Page\.xaml\.cs|ShellPage\.cs|TrayIcon\.cs|VelviRixSession\.cs)$|/(WinRT|Microsoft|VelviRix_App_XamlTypeInfo)/");
+        var winUi = new Regex(@"(Page\.xaml\.cs|ShellPage\.cs|TrayIcon\.cs)$|/(WinRT|Microsoft|VelviRix_App_XamlTypeInfo)/");
         var asks = new Regex(@"Loc\.(Get|Format)\(|Localize\(|Metric\(view|Feature\(view|SetConnectStep\(|""connect_step_");
         var literal = new Regex(@"""([a-z][a-z0-9_]*[a-z0-9](?: %[\w@$.]+)*)""");
         var markup = new Regex(@"L Key=([\w %@$]+)\}");

@@ -160,9 +160,9 @@ namespace VelviRix.App.Core
                     Save(merged);
                 }
 
-                // Compare puts the newest item first, so the first entry after sorting is the
-                // newest pinned item.
-                var pinned = fetched.Where(f => f.IsPinned).ToList();
+                // Compare puts the newest item first, so the first entry after sorting is this
+                // app's newest pinned item.
+                var pinned = fetched.Where(f => f.AppId == AppId && f.IsPinned).ToList();
                 pinned.Sort(Announcement.Compare);
                 var newestPinned = pinned.FirstOrDefault();
 

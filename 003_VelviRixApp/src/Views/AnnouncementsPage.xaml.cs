@@ -32,8 +32,13 @@ public sealed partial class AnnouncementsPage : Page
 
         // Refresh live when the store changes.
         AnnouncementsStore.Shared.Changed += OnStoreChanged;
-        // Unsubscribing on unload stops the shared store from calling into a page that has gone.
-        Unloaded += (_, _) => AnnouncementsStore.Shared.Changed -= OnStoreChanged;
+        // Unsubscribing on unload stops the shared store from calling into a page that has gone,
+        // and from keeping its rows alive.
+        Unloaded += (_, _) =>
+        {
+            AnnouncementsStore.Shared.Changed -= OnStoreChanged;
+            (Rows.ItemsSource as List<AnnouncementRow>)?.ForEach(r => r.Release());
+        };
     }
 
     protected override void OnNavigatedTo(Microsoft.UI.Xaml.Navigation.NavigationEventArgs e)
@@ -62,8 +67,9 @@ public sealed partial class AnnouncementsPage : Page
 
     void Fill()
     {
-        // Rows are rebuilt in full each time. When the store is empty, the empty state is shown in
-        // their place.
+        // Rows are rebuilt in full each time, and the old ones stop listening to the store. When the
+        // store is empty, the empty state is shown in their place.
+        (Rows.ItemsSource as List<AnnouncementRow>)?.ForEach(r => r.Release());
         var rows = AnnouncementsStore.Shared.Items.Select(i => new AnnouncementRow(i)).ToList();
         Rows.ItemsSource = rows;
         EmptyState.Visibility = rows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -140,7 +146,8 @@ sealed class AnnouncementRow : INotifyPropertyChanged
         Tint = AnnouncementLook.Tint(item);
         TintSoft = AnnouncementLook.Soft(item);
 
-        // Each row subscribes itself, so its read state can change without the list being rebuilt.
+        // Each row subscribes itself, so its read state can change without the list being rebuilt;
+        // the page releases it when the list is rebuilt or unloaded.
         AnnouncementsStore.Shared.Changed += Refresh;
     }
 
@@ -156,7 +163,7 @@ sealed class AnnouncementRow : INotifyPropertyChanged
             if (item is not null) Unread = !item.IsRead;
         });
     }
-    ~AnnouncementRow() => AnnouncementsStore.Shared.Changed -= Refresh;
+    public void Release() => AnnouncementsStore.Shared.Changed -= Refresh;
 
     public int Id { get; }
     public string Title { get; }

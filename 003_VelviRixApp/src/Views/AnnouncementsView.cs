@@ -46,10 +46,10 @@ public partial class AnnouncementsView : UserControl
         // Row buttons come from the template, so their Click is caught here as it bubbles up
         // through Rows.
         Rows.AddHandler(Button.ClickEvent, OnRowClick); // the rows' own buttons
-        AnnouncementsStore.Shared.Changed += OnStoreChanged;
         DetachedFromVisualTree += (_, _) => AnnouncementsStore.Shared.Changed -= OnStoreChanged;
         AttachedToVisualTree += (_, _) =>
         {
+            AnnouncementsStore.Shared.Changed += OnStoreChanged;
             Fill();
             if (VM.AnnouncementToOpen is { } id)
             {

@@ -125,6 +125,7 @@ public partial class HomeView : UserControl
 
         // The app icon is decoded synchronously from an embedded avares asset while the tree is
         // built. If the asset is missing, AssetLoader.Open throws and the whole layout fails.
+        using var appIcon = AssetLoader.Open(new Uri("avares://VelviRix/Assets/AppIcon.png"));
         var brand = new StackPanel
         {
             Orientation = Orientation.Horizontal,
@@ -142,7 +143,7 @@ public partial class HomeView : UserControl
                     ClipToBounds = true,
                     Child = new Image
                     {
-                        Source = new Bitmap(AssetLoader.Open(new Uri("avares://VelviRix/Assets/AppIcon.png"))),
+                        Source = new Bitmap(appIcon),
                         Stretch = Stretch.UniformToFill
                     }
                 },

@@ -238,7 +238,7 @@ public sealed partial class StatsPage : Page
             var response = await ServiceClient.Shared.ResetUsageAsync();
             _usage = response.Usage ?? new System.Collections.Generic.List<DailyUsage>();
         }
-        catch { _usage = new(); }
+        catch { /* service unreachable: keep the previous data */ }
         // The stored speed test is cleared whether or not the service reset succeeded.
         LastSpeedTest.Clear();
         UpdateLastSpeed();

@@ -263,8 +263,8 @@ public partial class StatsView : UserControl
             Loc.Get("stats_reset"), true);
         if (!confirmed)
             return;
-        // If the service reset fails, the local list is still emptied. The stored speed test is
-        // cleared regardless of the service outcome.
+        // If the service reset fails, the previous data stays. The stored speed test is cleared
+        // regardless of the service outcome.
         try
         {
             var response = await ServiceClient.Shared.ResetUsageAsync();
@@ -272,7 +272,7 @@ public partial class StatsView : UserControl
         }
         catch
         {
-            _usage = new List<DailyUsage>();
+            /* service unreachable: keep the previous data */
         }
         LastSpeedTest.Clear();
         UpdateLastSpeed();
