@@ -50,6 +50,8 @@ public sealed class PipeServer(
             clients.RemoveAll(t => t.IsCompleted);
             clients.Add(HandleClientAsync(pipe, stoppingToken));
         }
+        // A connect or disconnect still running ends (its token is cancelled) before the teardown.
+        await Task.WhenAll(clients);
         tunnel.Shutdown();
         log.LogInformation("VelviRix service stopped");
     }

@@ -139,7 +139,7 @@ public sealed class UsageRecorder : BackgroundService
             string key = DateTime.Now.ToString("yyyy-MM-dd");
             var bucket = _days.TryGetValue(key, out var b) ? b : new long[2];
             // Math.Max keeps a negative figure from lowering the day's total.
-            _days[key] = [bucket[0] + Math.Max(0, download), bucket[1] + Math.Max(0, upload)];
+            _days[key] = [bucket[0] + Math.Max(0, download), (bucket.Length > 1 ? bucket[1] : 0) + Math.Max(0, upload)];
 
             // Drop buckets older than the retention window.
             string oldest = DateTime.Now.Date.AddDays(-KeepDays).ToString("yyyy-MM-dd");

@@ -50,6 +50,8 @@ public sealed class ControlServer(
             clients.Add(HandleClientAsync(client, stoppingToken));
         }
 
+        // A connect or disconnect still running ends (its token is cancelled) before the teardown.
+        await Task.WhenAll(clients);
         tunnel.Shutdown();
         try { File.Delete("/run/velvirix/velvirixd.sock"); } catch { }
         log.LogInformation("VelviRix daemon stopped");

@@ -280,12 +280,14 @@ public sealed partial class TunnelController
 			try
 			{
 				// Rechecked under the gate, because a disconnect or a new connect may have run
-				// during the wait.
+				// during the wait and left a healthy tunnel.
 				if (_outbounds is null)
 					break;
 				state = Snapshot().State;
 				if (state is not (TunnelState.Connected or TunnelState.Reconnecting))
 					break;
+				if (_tun.IsRunning && LinuxNetwork.InterfaceUp(_options.InterfaceName))
+					continue;
 				_log.LogWarning("tun2socks stopped, restarting the interface");
 				SetState(TunnelState.Reconnecting);
 				try

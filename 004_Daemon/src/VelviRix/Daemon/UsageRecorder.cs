@@ -127,7 +127,7 @@ public sealed class UsageRecorder : BackgroundService
         {
             var key = DateTime.Now.ToString("yyyy-MM-dd");
             var bytes = _days.TryGetValue(key, out var existing) ? existing : new long[2];
-            _days[key] = new[] { bytes[0] + Math.Max(0, download), bytes[1] + Math.Max(0, upload) };
+            _days[key] = new[] { bytes[0] + Math.Max(0, download), (bytes.Length > 1 ? bytes[1] : 0) + Math.Max(0, upload) };
             // Ordinal comparison works because yyyy-MM-dd sorts like dates. Removing keys on or
             // before today minus 30 keeps today and the 29 days before it. Pruning runs only when
             // traffic is added.
