@@ -86,8 +86,16 @@ public sealed class DaemonHost : IAsyncLifetime
         builder.Logging.AddProvider(new FileLoggerProvider(DaemonPaths.DaemonLog));
         _host = builder.Build();
         await _host.StartAsync();
-        for (int i = 0; i < 100 && !File.Exists(ControlSocket.Path); i++)
-            await Task.Delay(50);
+        await AnswersAsync();
+    }
+
+    /// <summary>Waits until the daemon answers on the socket: a daemon killed before it may have left
+    /// its socket file, so the file alone does not say the new one listens.</summary>
+    public static async Task AnswersAsync()
+    {
+        for (int i = 0; i < 100; i++)
+            try { await SendAsync(PipeCommands.Status); return; }
+            catch (SocketException) when (i < 99) { await Task.Delay(100); }
     }
 
     public async Task DisposeAsync()

@@ -230,9 +230,7 @@ public sealed class DaemonProcessTests
         using var daemon = System.Diagnostics.Process.Start(start)!;
         try
         {
-            for (int i = 0; i < 100; i++)
-                try { await SendAsync(PipeCommands.Status); break; }
-                catch (SocketException) when (i < 99) { await Task.Delay(100); }
+            await AnswersAsync();
 
             PipeResponse connected = await SendAsync(PipeCommands.Connect, true, Canary.Link(Canary.Port));
 
