@@ -118,7 +118,7 @@ public sealed class DaemonFixture : IAsyncLifetime
     public async Task InitializeAsync()
     {
         _socket = FakeDaemon.ExclusiveSocket();
-        var daemon = Path.Combine(Provider.Root, "004_Daemon", "bin", "Debug", "net10.0", "velvirixd");
+        var daemon = Path.Combine(Provider.Root, "VelviRix.Daemon", "bin", "Debug", "net10.0", "velvirixd");
         var server = Path.Combine(Provider.Root, "stubs", "provider", "server.py");
         var script = $"""
             set -e

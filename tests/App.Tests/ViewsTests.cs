@@ -114,7 +114,7 @@ public class ViewsTests
         var asked = new HashSet<string>(from unit in new[] { "day", "hour", "minute" }
                                          from form in new[] { "one", "other" }
                                          select $"dur_{unit}_{form} %lld");
-        var src = Path.Combine(Provider.Root, "003_VelviRixApp", "src");
+        var src = Path.Combine(Provider.Root, "VelviRix.App", "src");
         foreach (var file in Directory.EnumerateFiles(src, "*", SearchOption.AllDirectories)
                      .Where(f => (f.EndsWith(".cs") || f.EndsWith(".axaml")) && !winUi.IsMatch(f)))
         {
