@@ -90,7 +90,7 @@ public sealed class Tray : IDisposable
         var locs = vm.QuickLocations;
         // only rebuild when the menu contents actually change (the elapsed-time tick fires often)
         var key = string.Join('|', vm.IsConnected, vm.IsBusy, vm.AutoConnect, vm.KillSwitch, vm.IsPremium,
-            Loc.Current.Code, string.Join(',', locs.Select(l => l.Item1 + (l.Item3 ? "*" : ""))));
+            Loc.Current.Code, string.Join(',', locs.Select(l => l.Name + (l.Selected ? "*" : ""))));
         // For example, a connected, idle, premium user with auto-connect on, kill switch off,
         // language "en" and locations A (current) and B yields
         // "True|False|True|False|True|en|A*,B".

@@ -126,7 +126,7 @@ public sealed class LiveSpeedChart : StaticCanvas
 
         // Maps a slot index from 0 to 59 across the plot width. Values above the ceiling are
         // clamped to the top edge.
-        Point Point(int index, double value) =>
+        Point PlotPoint(int index, double value) =>
             new(34 + plotWidth * index / (WindowSize - 1), 8 + height * (1 - Math.Min(1, value / nice)));
 
         // Gridlines and Y labels
@@ -152,13 +152,13 @@ public sealed class LiveSpeedChart : StaticCanvas
         {
             // A closed shape that starts on the baseline under the first sample, follows the
             // download values, and drops back to the baseline under the last sample.
-            ctx.BeginFigure(Point(offset, 0).WithY(8 + height), isFilled: true);
+            ctx.BeginFigure(PlotPoint(offset, 0).WithY(8 + height), isFilled: true);
             for (var i = 0; i < _samples.Count; i++)
             {
-                ctx.LineTo(Point(offset + i, _samples[i].down));
+                ctx.LineTo(PlotPoint(offset + i, _samples[i].down));
             }
 
-            ctx.LineTo(Point(offset + _samples.Count - 1, 0).WithY(8 + height));
+            ctx.LineTo(PlotPoint(offset + _samples.Count - 1, 0).WithY(8 + height));
             ctx.EndFigure(true);
         }
 
@@ -174,8 +174,8 @@ public sealed class LiveSpeedChart : StaticCanvas
         };
         ds.DrawGeometry(fill, null, area);
 
-        DrawLine(ds, s => s.down, Paint.Brand(dark), Point, offset);
-        DrawLine(ds, s => s.up, Paint.Lime(dark), Point, offset);
+        DrawLine(ds, s => s.down, Paint.Brand(dark), PlotPoint, offset);
+        DrawLine(ds, s => s.up, Paint.Lime(dark), PlotPoint, offset);
     }
 
     /// <summary>

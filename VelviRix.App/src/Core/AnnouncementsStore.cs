@@ -189,7 +189,7 @@ namespace VelviRix.App.Core
 
                 // A new item is kept only when its filters pass, it is not already stored, and it has not expired.
                 var seen = new HashSet<int>();
-                var fresh2 = news.Where(item =>
+                var additions = news.Where(item =>
                 {
                     bool accepted = true;
                     if (!item.ForAll)
@@ -207,7 +207,7 @@ namespace VelviRix.App.Core
                     return accepted && seen.Add(item.Id);
                 }).ToList();
 
-                if (fresh2.Count > 0) Save(Items.Concat(fresh2));
+                if (additions.Count > 0) Save(Items.Concat(additions));
             }
             finally
             {

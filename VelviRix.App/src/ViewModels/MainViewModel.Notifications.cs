@@ -17,7 +17,7 @@ public sealed partial class MainViewModel
     /// <summary>
     /// Takes the first 14 items, recommended ones first, as name, item and selected flag.
     /// </summary>
-    public IReadOnlyList<(string, LocationItem, bool)> QuickLocations =>
+    public IReadOnlyList<(string Name, LocationItem Item, bool Selected)> QuickLocations =>
         RecommendedItems.Concat(AllItems).Take(14)
             .Select(item => (item.Name, item, item.IsSelected)).ToList();
 

@@ -84,8 +84,8 @@ public sealed partial class MainViewModel : ObservableObject
                         _dispatcher.TryEnqueue(() =>
                         {
                             if (cts.IsCancellationRequested) return;
-                            ExitCountry = result.Item1;
-                            ExitIp = result.Item2;
+                            ExitCountry = result.Code;
+                            ExitIp = result.Ip;
                         });
                         return;
                     }

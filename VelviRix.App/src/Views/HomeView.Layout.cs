@@ -514,11 +514,11 @@ public partial class HomeView : UserControl
         var currentLocationLabel = new TextBlock { Classes = { "secondary" } };
         Localize(currentLocationLabel, TextBlock.TextProperty, "current_location", services);
 
-        // The four bars are 5, 8, 11 and 14 high. The one named weakestBar is the 14-high bar,
+        // The four bars are 5, 8, 11 and 14 high. The one named dimmedBar is the 14-high bar,
         // drawn at 35% opacity. Nothing binds these bars, so the indicator always shows three bars
         // lit and one dimmed.
-        var weakestBar = SignalBar(14);
-        weakestBar.Opacity = 0.35;
+        var dimmedBar = SignalBar(14);
+        dimmedBar.Opacity = 0.35;
 
         // Placed in column 3 of the location row and registered as "LocationChevron".
         var locationChevron = Icon(view, "IconChevronRight", 12, "SecondaryTextBrush");
@@ -577,7 +577,7 @@ public partial class HomeView : UserControl
                         Spacing = 2,
                         VerticalAlignment = VerticalAlignment.Center,
                         FlowDirection = FlowDirection.LeftToRight,
-                        Children = { SignalBar(5), SignalBar(8), SignalBar(11), weakestBar }
+                        Children = { SignalBar(5), SignalBar(8), SignalBar(11), dimmedBar }
                     },
                     locationChevron
                 }

@@ -136,10 +136,10 @@ public partial class StatsView : UserControl
             return;
         DurationText.Text = VM.ElapsedText;
 
-        var now = AdapterTraffic.Read();
+        var reading = AdapterTraffic.Read();
         // A null counter reading also drops the baseline, so the next valid reading starts a fresh
         // pair.
-        if (now is not (var down, var up))
+        if (reading is not (var down, var up))
         {
             _previous = null;
             return;
@@ -219,9 +219,9 @@ public partial class StatsView : UserControl
     private void ShowUsage()
     {
         // the selected period's slice (last N days)
-        var sliceask = _usage.TakeLast(_period).ToList();
-        var download = sliceask.Sum(d => d.Download);
-        var upload = sliceask.Sum(d => d.Upload);
+        var days = _usage.TakeLast(_period).ToList();
+        var download = days.Sum(d => d.Download);
+        var upload = days.Sum(d => d.Upload);
         TotalText.Text = ByteFormat.Format(download + upload);
         DownloadTotal.Text = ByteFormat.Format(download);
         UploadTotal.Text = ByteFormat.Format(upload);
@@ -231,7 +231,7 @@ public partial class StatsView : UserControl
         // "Today" is a single day — no over-time chart for it, just the day's totals
         UsageChart.IsVisible = !empty && _period != 1;
         // A day string that fails invariant-culture parsing is plotted as today.
-        UsageChart.Days = sliceask.Select(d => (
+        UsageChart.Days = days.Select(d => (
             System.DateTime.TryParse(d.Day, System.Globalization.CultureInfo.InvariantCulture,
                 System.Globalization.DateTimeStyles.None, out var parsed) ? parsed : System.DateTime.Today,
             d.Download, d.Upload)).ToList();

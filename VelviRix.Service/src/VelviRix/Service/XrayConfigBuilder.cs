@@ -112,16 +112,16 @@ public static class XrayConfigBuilder
             .ToList();
 
         // Example: three servers with primary 1 give the dial order 1, 0, 2 and the tags proxy,
-        // backup-1, backup-2; fb counts only backups, so the numbering follows dial order with no
-        // gaps.
-        int fb = 1;
+        // backup-1, backup-2; backupNumber counts only backups, so the numbering follows dial
+        // order with no gaps.
+        int backupNumber = 1;
         foreach (int position in dialOrder)
         {
             // DeepClone keeps the Remove and tag writes off the caller's objects, so the same list
             // can be built again.
             var ob = (JsonObject)serverOutbounds[position].DeepClone();
             ob.Remove("name");                         // display remark, not an xray field
-            ob["tag"] = position == primary ? "proxy" : $"backup-{fb++}";
+            ob["tag"] = position == primary ? "proxy" : $"backup-{backupNumber++}";
 
             // An outbound that dials a pinned hostname resolves it through the
             // dns hosts map, so its sockopt is switched to UseIP.
