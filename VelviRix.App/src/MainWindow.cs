@@ -170,7 +170,7 @@ public partial class MainWindow : Window
         {
             ShowAndActivate();
         }
-        (destructive || primary is null ? (Avalonia.Controls.Control)DialogClose : DialogPrimary).Focus();
+        (destructive || primary is null ? DialogClose : DialogPrimary).Focus();
         return _dialog.Task;
     }
 

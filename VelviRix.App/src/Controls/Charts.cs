@@ -266,8 +266,8 @@ public sealed class UsageBars : StaticCanvas
         {
             var (date, rx, tx) = _days[i];
             var x = 58 + slot * i + slot / 2;
-            var downHeight = height * rx / (double)max;
-            var upHeight = height * tx / (double)max;
+            var downHeight = height * rx / max;
+            var upHeight = height * tx / max;
             var baseline = 8 + height;
             // Received bytes form the lower segment, and sent bytes are stacked on top of it.
             // Segments shorter than half a pixel are skipped.

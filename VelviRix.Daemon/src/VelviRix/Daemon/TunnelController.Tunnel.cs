@@ -205,7 +205,7 @@ public sealed partial class TunnelController
 				// Waits for the next tick or for any attempt to finish. A failed attempt is
 				// dropped and the wait repeats until the tick fires.
 				var first = await Task.WhenAny(attempts.Cast<Task>().Append(tick));
-				if (first == (Task)tick)
+				if (first == tick)
 					break;
 				attempts.Remove((Task<bool>)first);
 				if (await (Task<bool>)first)

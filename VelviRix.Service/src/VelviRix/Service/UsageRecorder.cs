@@ -159,14 +159,12 @@ public sealed class UsageRecorder : BackgroundService
     /// </summary>
     public List<DailyUsage> Days(int count = KeepDays)
     {
-        DateTime today;
-        List<DailyUsage> days;
         lock (_lock)
         {
-            today = DateTime.Now.Date;
+            var today = DateTime.Now.Date;
             // Offsets run from count-1 down to 0, so count 3 gives two days ago, yesterday, today;
             // days with no bucket come out as zeros.
-            days = Enumerable.Range(0, count).Reverse()
+            return Enumerable.Range(0, count).Reverse()
                 .Select(offset =>
                 {
                     string key = today.AddDays(-offset).ToString("yyyy-MM-dd");
@@ -174,8 +172,6 @@ public sealed class UsageRecorder : BackgroundService
                     return new DailyUsage{Day = key, Download = bucket[0], Upload = bucket.Length > 1 ? bucket[1] : 0};
                 }).ToList();
         }
-
-        return days;
     }
 
     /// <summary>
