@@ -54,7 +54,7 @@ public static class Program
         // Connect and toggle are tray-first commands. Starting the app hidden
         // keeps the glass window from flashing on every shortcut trigger.
         App.LaunchCommand = command;
-        App.StartHidden = Array.Exists(args, a => a == "--tray")
+        App.StartHidden = Array.Exists(args, a => a == StartupManager.TrayArgument)
                       || command == SystemCommand.Connect
                       || command == SystemCommand.Disconnect
                       || command == SystemCommand.Toggle;

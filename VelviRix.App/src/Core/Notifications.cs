@@ -217,7 +217,7 @@ public static partial class Notifications
     private static string IconPath =>
         Path.Combine(AppContext.BaseDirectory, "Assets", "AppIcon.png") is var bundled && File.Exists(bundled)
             ? bundled
-            : "velvirix";
+            : StartupManager.IconName;
 
     // ---------------------------------------------------------------------
     // Sending

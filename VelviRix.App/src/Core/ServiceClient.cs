@@ -18,27 +18,27 @@ public sealed class ServiceClient
     public bool TryStartService() => false;
 
     public Task<PipeResponse?> StatusAsync() =>
-        SendAsync(new PipeRequest { Command = "status" }, TimeSpan.FromSeconds(3));
+        SendAsync(new PipeRequest { Command = PipeCommands.Status }, TimeSpan.FromSeconds(3));
 
     /// <summary>
     /// The 90-second deadline covers the whole exchange, including the wait for the service's
     /// reply, not just the connect.
     /// </summary>
     public Task<PipeResponse?> ConnectAsync(IReadOnlyList<string> links, bool killSwitch) =>
-        SendAsync(new PipeRequest { Command = "connect", Links = links.ToList(), KillSwitch = killSwitch },
+        SendAsync(new PipeRequest { Command = PipeCommands.Connect, Links = links.ToList(), KillSwitch = killSwitch },
             TimeSpan.FromSeconds(90));
 
     public Task<PipeResponse?> ProbeAsync(IReadOnlyList<string> links) =>
-        SendAsync(new PipeRequest { Command = "probe", Links = links.ToList() }, TimeSpan.FromSeconds(60));
+        SendAsync(new PipeRequest { Command = PipeCommands.Probe, Links = links.ToList() }, TimeSpan.FromSeconds(60));
 
     public Task<PipeResponse?> DisconnectAsync() =>
-        SendAsync(new PipeRequest { Command = "disconnect" }, TimeSpan.FromSeconds(20));
+        SendAsync(new PipeRequest { Command = PipeCommands.Disconnect }, TimeSpan.FromSeconds(20));
 
     public Task<PipeResponse?> UsageAsync() =>
-        SendAsync(new PipeRequest { Command = "usage" }, TimeSpan.FromSeconds(5));
+        SendAsync(new PipeRequest { Command = PipeCommands.Usage }, TimeSpan.FromSeconds(5));
 
     public Task<PipeResponse?> ResetUsageAsync() =>
-        SendAsync(new PipeRequest { Command = "resetUsage" }, TimeSpan.FromSeconds(5));
+        SendAsync(new PipeRequest { Command = PipeCommands.ResetUsage }, TimeSpan.FromSeconds(5));
 
     private static async Task<PipeResponse?> SendAsync(PipeRequest request, TimeSpan timeout)
     {
@@ -51,7 +51,7 @@ public sealed class ServiceClient
             // missing service fails fast instead of using up, say, the full 90 seconds of a
             // connect request.
             connectTimeout.CancelAfter(TimeSpan.FromSeconds(2));
-            await socket.ConnectAsync(new UnixDomainSocketEndPoint("/run/velvirix/velvirixd.sock"), connectTimeout.Token)
+            await socket.ConnectAsync(new UnixDomainSocketEndPoint(ControlSocket.Path), connectTimeout.Token)
                 .ConfigureAwait(false);
         }
         catch (Exception exception) when (exception is SocketException or IOException

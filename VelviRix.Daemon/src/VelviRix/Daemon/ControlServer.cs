@@ -17,18 +17,18 @@ public sealed class ControlServer(
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         log.LogInformation("VelviRix daemon started");
-        Directory.CreateDirectory("/run/velvirix");
+        Directory.CreateDirectory(ControlSocket.Directory);
         // 0755: the socket's own mode (0666) is what gates access, and the GUI
         // opens a fresh connection per command rather than holding one.
-        File.SetUnixFileMode("/run/velvirix",
+        File.SetUnixFileMode(ControlSocket.Directory,
             UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute |
             UnixFileMode.GroupRead | UnixFileMode.GroupExecute |
             UnixFileMode.OtherRead | UnixFileMode.OtherExecute);
-        if (File.Exists("/run/velvirix/velvirixd.sock")) File.Delete("/run/velvirix/velvirixd.sock");
+        if (File.Exists(ControlSocket.Path)) File.Delete(ControlSocket.Path);
 
         using var listener = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
-        listener.Bind(new UnixDomainSocketEndPoint("/run/velvirix/velvirixd.sock"));
-        File.SetUnixFileMode("/run/velvirix/velvirixd.sock",
+        listener.Bind(new UnixDomainSocketEndPoint(ControlSocket.Path));
+        File.SetUnixFileMode(ControlSocket.Path,
             UnixFileMode.UserRead | UnixFileMode.UserWrite |
             UnixFileMode.GroupRead | UnixFileMode.GroupWrite |
             UnixFileMode.OtherRead | UnixFileMode.OtherWrite);
@@ -53,14 +53,14 @@ public sealed class ControlServer(
         // A connect or disconnect still running ends (its token is cancelled) before the teardown.
         await Task.WhenAll(clients);
         tunnel.Shutdown();
-        try { File.Delete("/run/velvirix/velvirixd.sock"); } catch { }
+        try { File.Delete(ControlSocket.Path); } catch { }
         log.LogInformation("VelviRix daemon stopped");
     }
 
     private PipeResponse ResetUsage()
     {
         usage.Reset();
-        return new PipeResponse { Ok = true, Usage = usage.Days(30), Status = tunnel.Snapshot() };
+        return new PipeResponse { Ok = true, Usage = usage.Days(UsageRecorder.KeepDays), Status = tunnel.Snapshot() };
     }
 
     private async Task HandleClientAsync(Socket socket, CancellationToken stoppingToken)
@@ -81,12 +81,12 @@ public sealed class ControlServer(
 
             var response = request.Command switch
             {
-                "status" => new PipeResponse { Ok = true, Status = tunnel.Snapshot() },
-                "connect" => await tunnel.ConnectAsync(request.Links ?? [], request.KillSwitch, work.Token),
-                "disconnect" => await tunnel.DisconnectAsync(work.Token),
-                "usage" => new PipeResponse { Ok = true, Usage = usage.Days(30), Status = tunnel.Snapshot() },
-                "resetUsage" => ResetUsage(),
-                "probe" => await tunnel.ProbeAsync(request.Links ?? [], work.Token),
+                PipeCommands.Status => new PipeResponse { Ok = true, Status = tunnel.Snapshot() },
+                PipeCommands.Connect => await tunnel.ConnectAsync(request.Links ?? [], request.KillSwitch, work.Token),
+                PipeCommands.Disconnect => await tunnel.DisconnectAsync(work.Token),
+                PipeCommands.Usage => new PipeResponse { Ok = true, Usage = usage.Days(UsageRecorder.KeepDays), Status = tunnel.Snapshot() },
+                PipeCommands.ResetUsage => ResetUsage(),
+                PipeCommands.Probe => await tunnel.ProbeAsync(request.Links ?? [], work.Token),
                 _ => new PipeResponse { Ok = false, Error = "Unknown command", Status = tunnel.Snapshot() }
             };
 

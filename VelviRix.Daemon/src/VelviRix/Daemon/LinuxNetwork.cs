@@ -37,7 +37,7 @@ public sealed class LinuxNetwork
     /// <summary>
     /// While this file exists, the original resolver file counts as saved but not yet restored.
     /// </summary>
-    private static string ResolvBackup => Path.Combine("/var/lib/velvirix", "resolv.backup.json");
+    private static string ResolvBackup => Path.Combine(DaemonPaths.DataDirectory, "resolv.backup.json");
 
     /// <summary>LAN ranges the Kill Switch keeps reachable.</summary>
     private static readonly string[] Lan4 =
@@ -235,7 +235,7 @@ public sealed class LinuxNetwork
                     LinkTarget = info.LinkTarget,
                     Content = info.LinkTarget is null && info.Exists ? File.ReadAllText(ResolvConf) : null,
                 };
-                Directory.CreateDirectory("/var/lib/velvirix");
+                Directory.CreateDirectory(DaemonPaths.DataDirectory);
                 File.WriteAllText(ResolvBackup, JsonSerializer.Serialize(backup));
             }
 

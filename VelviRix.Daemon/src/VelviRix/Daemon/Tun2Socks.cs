@@ -25,7 +25,7 @@ public sealed class Tun2Socks : IDisposable
     private static string BinaryPath =>
         Path.Combine(AppContext.BaseDirectory, "hev-socks5-tunnel");
     private static string ConfigPath =>
-        Path.Combine("/run/velvirix", "tun2socks.yml");
+        Path.Combine(DaemonPaths.RuntimeDirectory, "tun2socks.yml");
 
     public bool IsRunning
     {
@@ -53,7 +53,7 @@ public sealed class Tun2Socks : IDisposable
         {
             throw new XrayException("hev-socks5-tunnel is missing next to the daemon (scripts/fetch-tun2socks.sh)");
         }
-        Directory.CreateDirectory("/run/velvirix");
+        Directory.CreateDirectory(DaemonPaths.RuntimeDirectory);
 
         // Addresses on the tun side; SOCKS5 goes to the local proxy, UDP included.
         var yaml =

@@ -92,8 +92,8 @@ public sealed partial class TunnelController : IDisposable
 		_log = log;
 		_net = net;
 		_tun = tun;
-		Directory.CreateDirectory("/var/lib/velvirix");
-		Directory.CreateDirectory("/var/log/velvirix");
+		Directory.CreateDirectory(DaemonPaths.DataDirectory);
+		Directory.CreateDirectory(DaemonPaths.LogDirectory);
 		// Clears anything a previous instance left behind.
 		_options = new TunnelOptions { ErrorLogPath = DaemonPaths.XrayLog };
 		_net.Down(_options.InterfaceName);

@@ -15,7 +15,7 @@ namespace VelviRix.Daemon;
 public sealed class UsageRecorder : BackgroundService
 {
     public const int KeepDays = 30;
-    private static readonly string AdapterName = "gntun0";
+    private static readonly string AdapterName = ControlSocket.Interface;
     private static readonly TimeSpan SampleInterval = TimeSpan.FromSeconds(5);
     private static readonly TimeSpan SaveInterval = TimeSpan.FromSeconds(30);
 
@@ -145,7 +145,7 @@ public sealed class UsageRecorder : BackgroundService
     /// no record. A count of zero gives an empty list and a negative count throws. The length check
     /// allows one-element arrays read from the file.
     /// </summary>
-    public List<DailyUsage> Days(int count = 30)
+    public List<DailyUsage> Days(int count = KeepDays)
     {
         lock (_lock)
         {

@@ -69,14 +69,14 @@ public sealed class PipeServer(
             new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
             PipeAccessRights.ReadWrite, AccessControlType.Allow));
         return NamedPipeServerStreamAcl.Create(
-            "VelviRix.Service.v1", PipeDirection.InOut, MaxInstances,
+            PipeNames.Control, PipeDirection.InOut, MaxInstances,
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 65536, 65536, security);
     }
 
     private PipeResponse ResetUsage()
     {
         usage.Reset();
-        return new PipeResponse { Ok = true, Usage = usage.Days(30), Status = tunnel.Snapshot() };
+        return new PipeResponse { Ok = true, Usage = usage.Days(UsageRecorder.KeepDays), Status = tunnel.Snapshot() };
     }
 
     private async Task HandleClientAsync(NamedPipeServerStream pipe, CancellationToken stoppingToken)
@@ -92,13 +92,13 @@ public sealed class PipeServer(
             work.CancelAfter(TimeSpan.FromSeconds(85));
             var response = request.Command switch
             {
-                "status" => new PipeResponse { Ok = true, Status = tunnel.Snapshot() },
-                "connect" => await tunnel.ConnectAsync(
+                PipeCommands.Status => new PipeResponse { Ok = true, Status = tunnel.Snapshot() },
+                PipeCommands.Connect => await tunnel.ConnectAsync(
                     request.Links ?? [], request.KillSwitch, work.Token),
-                "disconnect" => await tunnel.DisconnectAsync(work.Token),
-                "usage" => new PipeResponse { Ok = true, Usage = usage.Days(30), Status = tunnel.Snapshot() },
-                "resetUsage" => ResetUsage(),
-                "probe" => await tunnel.ProbeAsync(request.Links ?? [], work.Token),
+                PipeCommands.Disconnect => await tunnel.DisconnectAsync(work.Token),
+                PipeCommands.Usage => new PipeResponse { Ok = true, Usage = usage.Days(UsageRecorder.KeepDays), Status = tunnel.Snapshot() },
+                PipeCommands.ResetUsage => ResetUsage(),
+                PipeCommands.Probe => await tunnel.ProbeAsync(request.Links ?? [], work.Token),
                 _ => new PipeResponse { Ok = false, Error = "Unknown command", Status = tunnel.Snapshot() },
             };
             if (pipe.IsConnected)
