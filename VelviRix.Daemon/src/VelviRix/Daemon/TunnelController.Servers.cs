@@ -77,7 +77,7 @@ public sealed partial class TunnelController
 			// Two or more failures drop a server from the later rounds, since with three rounds it
 			// can no longer reach two answers.
 			var round = Enumerable.Range(0, configs.Count)
-				.Where(i => configs[i] is { } && !(failures[i] > ProbeRequiredAnswers - 1))
+				.Where(i => configs[i] is { } && failures[i] < ProbeRequiredAnswers)
 				.ToList();
 			if (round.Count == 0)
 				break;
